@@ -118,6 +118,8 @@ namespace PennywiseExample
                     body.AddComponent<PlayerController>();
                     body.AddComponent<AudioListener>();
                 }
+                // Each player carries an item in front, at hand height.
+                Prop<BoxCollider>(body, "Carried Item", body.transform.position + new Vector3(0f, 1.2f, 0.6f), Vector3.one * 0.4f).AddComponent<Item>();
                 body.AddComponent<PlayerWalk>().Route = walk;
                 avatars.Add(avatar);
             }

@@ -357,6 +357,7 @@ public class PennywiseController : MonoBehaviour
     {
         PlayPopSound();
         PennywiseEventRouter.BroadcastDespawn();
+        PennywisePlugin.CancelHaunt();
         Destroy(gameObject);
     }
 
@@ -682,7 +683,7 @@ public class PennywiseController : MonoBehaviour
             }
             // With no far point the attack appears on the target's own position.
             Vector3 farPoint = PennywisePlugin.GetValidFarPoint(targetPos, 8f, 999f) ?? targetPos; // Aparition point must be strictly >8m
-            int mode = (!forceMonster && UnityEngine.Random.value < PennywiseConfig.TransformationChance.Value) ? 0 : 1;
+            int mode = (forceMonster || UnityEngine.Random.value < PennywiseConfig.TransformationChance.Value) ? 1 : 0;
             // Lethal only with LethalAttacks on and a roll above BluffChance; BluffChance 0.3
             // makes about 70 % of attacks lethal.
             if (PennywiseConfig.LethalAttacks.Value && UnityEngine.Random.value > PennywiseConfig.BluffChance.Value) mode |= 2;

@@ -53,7 +53,7 @@ namespace FenraLin
             AccessTools.Field(typeof(PlayerAvatar), "deadSet");
 
         private bool _spawnRoutineRunning;
-        private static bool _hauntCancelled;   // set when the pentagram is burned
+        private static bool _hauntCancelled;   // set when the encounter's balloon is popped
 
         // Once a level's encounter is over (kill, escape, or sanity burn ending
         // the haunt for good), nothing re-arms a fresh 20–120 s cycle mid-level.
