@@ -53,6 +53,39 @@ namespace Pennywise.Tests
             return Host.Boot(seed);
         }
 
+        protected List<PlayerAvatar> Players;
+
+        /// <summary>Boots with these settings, enters a level and waits until it is generated; the players stand still unless walking.</summary>
+        protected void Level(int players, bool walking, params string[] settings)
+        {
+            Settings(settings);
+            Boot();
+            Players = Host.EnterLevel("Manor", players, 1);
+            foreach (var w in UnityEngine.Object.FindObjectsOfType<PlayerWalk>()) w.Paused = !walking;
+            Host.Frames(2.5f);
+        }
+
+        /// <summary>Runs frames until the condition holds, at most the given game seconds.</summary>
+        protected bool Until(Func<bool> condition, float seconds)
+        {
+            for (float end = UnityEngine.Time.time + seconds; UnityEngine.Time.time < end; UnityEngine.Engine.Step(Host.FrameTime))
+                if (condition()) return true;
+            return condition();
+        }
+
+        /// <summary>The game time of the first log line containing the text after the given time.</summary>
+        protected float At(string text, float after = -1f) => Log.Split('\n').Where(l => l.Contains(text))
+            .Select(l => float.Parse(l.Substring(0, 8), System.Globalization.CultureInfo.InvariantCulture)).First(t => t > after);
+
+        protected static object Get(object target, string field) =>
+            (target as Type ?? target.GetType()).GetField(field, BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .GetValue(target is Type ? null : target);
+
+        protected static UnityEngine.GameObject Enemy => (UnityEngine.GameObject)Get(typeof(PennywiseEventRouter), "_activeEnemy");
+        protected static UnityEngine.GameObject Decoy => (UnityEngine.GameObject)Get(typeof(PennywiseEventRouter), "_decoy");
+        protected static PennywiseController Monster => Enemy ? Enemy.GetComponent<PennywiseController>() : null;
+        protected static IEnumerable<string> Sounds => UnityEngine.AudioSource.Played.Select(p => p.Clip.name);
+
         public virtual void Dispose()
         {
             UnityEngine.Engine.Reset();
