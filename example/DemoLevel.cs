@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using BepInEx;
 using FenraLin;
@@ -23,6 +24,7 @@ namespace PennywiseExample
         public static PennywisePlugin Boot(int seed)
         {
             Engine.Reset();
+            _shown = false;
             UnityEngine.Random.InitState(seed);
             SceneManager.LoadScene("Main Menu");
             var runObject = new GameObject("Run Manager");
@@ -47,7 +49,20 @@ namespace PennywiseExample
         public static void Frames(float seconds)
         {
             float end = Time.time + seconds - FrameTime / 2f;
-            while (Time.time < end) Engine.Step(FrameTime);
+            while (Time.time < end) { Engine.Step(FrameTime); Report(); }
+        }
+
+        static bool _shown;
+
+        // Once a second, where each monster and decoy of this game is; once when none is left.
+        static void Report()
+        {
+            var monsters = UnityEngine.Object.FindObjectsOfType<PennywiseController>();
+            bool tick = (int)Time.time != (int)(Time.time - FrameTime);
+            if (monsters.Length > 0 ? tick : _shown)
+                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [Scene] {1}", Time.time,
+                    monsters.Length == 0 ? "no monster" : string.Join(", ", monsters.Select(m => $"{m.Type} at {m.transform.position}"))));
+            _shown = monsters.Length > 0;
         }
     }
 

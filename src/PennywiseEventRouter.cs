@@ -85,7 +85,7 @@ static void Raise(byte code, object data, bool reliable = true)
 {
     // Outside a room nothing is sent, but the Broadcast methods still apply their effect locally.
     if (!PhotonNetwork.InRoom) return;
-    PhotonNetwork.RaiseEvent(code, data, new RaiseEventOptions { Receivers = ReceiverGroup.All },
+    PhotonNetwork.RaiseEvent(code, data, new RaiseEventOptions { Receivers = ReceiverGroup.Others },
         reliable ? SendOptions.SendReliable : SendOptions.SendUnreliable);
 }
 

@@ -64,7 +64,9 @@ namespace Photon.Pun
     {
         static readonly List<object> Targets = new List<object>();
         static readonly List<EventData> Own = new List<EventData>();
-        static StreamReader _reader;
+        static readonly List<string> _lines = new List<string>();
+        static int _next;
+        static long _offset;
         static string _path;
         static int _master;
         static float _masterLeftAt = -1f;
@@ -89,7 +91,7 @@ namespace Photon.Pun
             _master = 1;
             _masterLeftAt = -1f;
             Append($"J {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber}");
-            _reader = new StreamReader(new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+            _lines.Clear(); _next = 0; _offset = 0;
             _handler = new GameObject("PhotonMono");
             UnityEngine.Object.DontDestroyOnLoad(_handler);
             _handler.AddComponent<PhotonHandler>();
@@ -101,7 +103,7 @@ namespace Photon.Pun
         {
             if (!InRoom) return;
             Append($"L {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber}");
-            _reader.Dispose(); _reader = null; _path = null; Own.Clear();
+            _path = null; Own.Clear();
             UnityEngine.Object.Destroy(_handler);
             LocalPlayer = new Player(-1);
             foreach (var t in Targets.OfType<MonoBehaviourPunCallbacks>().ToList()) t.OnLeftRoom();
@@ -131,18 +133,29 @@ namespace Photon.Pun
                     _master = LocalPlayer.ActorNumber;
                     foreach (var t in Targets.OfType<MonoBehaviourPunCallbacks>().ToList()) t.OnMasterClientSwitched(MasterClient);
                 }
-                long at = _reader.BaseStream.Position;
-                string line = _reader.ReadLine();
-                if (line == null) return;
-                string[] f = line.Split(' ', 6);
-                float time = float.Parse(f[1], CultureInfo.InvariantCulture);
-                int actor = int.Parse(f[2], CultureInfo.InvariantCulture);
-                if (time > Time.time) { _reader.DiscardBufferedData(); _reader.BaseStream.Position = at; return; }
+                if (_next == _lines.Count && !ReadNew()) return;
+                string[] f = _lines[_next].Split(' ', 6);
+                float time = float.Parse(f[1], Inv);
+                int actor = int.Parse(f[2], Inv);
+                if (time > Time.time) return;
+                _next++;
                 if (actor == LocalPlayer.ActorNumber) continue;
                 if (f[0] == "L" && actor == _master) _masterLeftAt = time;
                 if (f[0] == "E" && ((ReceiverGroup)int.Parse(f[4], Inv) != ReceiverGroup.MasterClient || IsMasterClient))
                     Deliver(new EventData { Code = byte.Parse(f[3], Inv), Sender = actor, CustomData = Payload.Read(f[5]) });
             }
+        }
+
+        // Reads the complete lines written to the log since the last read.
+        static bool ReadNew()
+        {
+            using var fs = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite) { Position = _offset };
+            var bytes = new byte[fs.Length - _offset];
+            int n = fs.Read(bytes, 0, bytes.Length), end = Array.LastIndexOf(bytes, (byte)'\n', n - 1);
+            if (end < 0) return false;
+            _lines.AddRange(System.Text.Encoding.UTF8.GetString(bytes, 0, end).Split('\n'));
+            _offset += end + 1;
+            return true;
         }
 
         static void Deliver(EventData e)

@@ -56,10 +56,14 @@ namespace Pennywise.Tests
         protected List<PlayerAvatar> Players;
 
         /// <summary>Boots with these settings, enters a level and waits until it is generated; the players stand still unless walking.</summary>
-        protected void Level(int players, bool walking, params string[] settings)
+        protected void Level(int players, bool walking, params string[] settings) => Level(null, players, walking, settings);
+
+        /// <summary>As Level, joining the room first when one is named.</summary>
+        protected void Level(string room, int players, bool walking, params string[] settings)
         {
             Settings(settings);
             Boot();
+            if (room != null) Photon.Pun.PhotonNetwork.JoinRoom(room);
             Players = Host.EnterLevel("Manor", players, 1);
             foreach (var w in UnityEngine.Object.FindObjectsOfType<PlayerWalk>()) w.Paused = !walking;
             Host.Frames(2.5f);
@@ -88,6 +92,7 @@ namespace Pennywise.Tests
 
         public virtual void Dispose()
         {
+            Photon.Pun.PhotonNetwork.LeaveRoom();
             UnityEngine.Engine.Reset();
             Console.SetOut(_console);
             Directory.SetCurrentDirectory(PluginFolder);
