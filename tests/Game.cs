@@ -54,6 +54,8 @@ namespace Pennywise.Tests
         }
 
         protected List<PlayerAvatar> Players;
+        // A crossing of walkways in the level: clear sight along them.
+        protected static readonly UnityEngine.Vector3 Spot = new UnityEngine.Vector3(30f, 0f, 30f);
 
         /// <summary>Boots with these settings, enters a level and waits until it is generated; the players stand still unless walking.</summary>
         protected void Level(int players, bool walking, params string[] settings) => Level(null, players, walking, settings);

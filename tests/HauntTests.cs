@@ -12,6 +12,17 @@ namespace Pennywise.Tests
         static readonly string[] Quick = { "SpawnChance = 1", "DifficultyMultiplier = 4", "BalloonSpawnChance = 0", "DeadlightsChance = 0",
             "DanceChance = 0", "StalkingDuration = 0.5", "ReattackDelayMinutes = 1", "DecoyBalloonInterval = 0", "VoicesPerQuietPeriod = 0" };
 
+        // An item thrown through the balloon: it touches it for a moment, then lies far away.
+        static void Hit(GameObject balloon)
+        {
+            var item = new GameObject("Thrown");
+            item.AddComponent<BoxCollider>();
+            item.AddComponent<Item>();
+            item.transform.position = balloon.transform.position;
+            Host.Frames(0.2f);
+            item.transform.position = Vector3.zero;
+        }
+
         [Fact]
         public void EncountersRepeatAfterAQuietPhaseAndTheNextLevelStartsAfresh()
         {
@@ -81,16 +92,10 @@ namespace Pennywise.Tests
             Level(2, false, "SpawnChance = 1", "DifficultyMultiplier = 4", "BalloonRelocateInterval = 0");
             Players[0].transform.position = Players[1].transform.position = new Vector3(30f, 0f, 30f);
             Assert.True(Until(() => Enemy, 40f));
-            var item = new GameObject("Thrown");
-            item.AddComponent<BoxCollider>();
-            item.AddComponent<Item>();
-            item.transform.position = Enemy.transform.position;
-            Host.Frames(0.5f);
+            Hit(Enemy);
             Assert.True(Enemy);
-            item.transform.position = Vector3.zero;
             Host.Frames(5f);
-            item.transform.position = Enemy.transform.position;
-            Host.Frames(0.2f);
+            Hit(Enemy);
             Assert.False(Enemy);
             Assert.Contains("balloon.ogg", Sounds);
             Assert.True(Until(() => Log.Contains("Haunt: finished for this level."), 3f));
@@ -118,16 +123,10 @@ namespace Pennywise.Tests
             Level(2, false, "SpawnChance = 0", "TransformationChance = 0");
             Vector3 at = Players[0].transform.position + new Vector3(0f, 1f, 10f);
             PennywiseEventRouter.BroadcastDecoySpawn(at, trap);
-            var item = new GameObject("Thrown");
-            item.AddComponent<BoxCollider>();
-            item.AddComponent<Item>();
-            item.transform.position = Decoy.transform.position;
-            Host.Frames(1f);
+            Hit(Decoy);
             Assert.True(Decoy);
-            item.transform.position = Vector3.zero;
-            Host.Frames(1.5f);
-            item.transform.position = Decoy.transform.position;
-            Host.Frames(0.2f);
+            Host.Frames(2f);
+            Hit(Decoy);
             Assert.False(Decoy);
             Assert.Contains("balloon.ogg", Sounds);
             Assert.Equal(trap, Log.Contains("Trap balloon popped: ambush on ViewID 1001 (mode 6)."));

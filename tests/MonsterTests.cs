@@ -9,8 +9,6 @@ namespace Pennywise.Tests
     // J6 stalking, J7 dance, J8 Deadlights, J9 attack, J13 the monster's look.
     public class MonsterTests : Game
     {
-        static readonly Vector3 Spot = new Vector3(30f, 0f, 30f);
-
         // Player 1 stands at a crossing facing +z (a clear walkway ahead), player 2 far away.
         void Stage(params string[] settings)
         {

@@ -12,8 +12,6 @@ namespace Pennywise.Tests
     // J12: a host run, then a client run in the same room replaying what the host sent.
     public class MultiplayerTests : Game
     {
-        static readonly Vector3 Spot = new Vector3(30f, 0f, 30f);
-
         void Join(params string[] settings)
         {
             Level("room", 2, false, settings.Prepend("SpawnChance = 0").ToArray());
