@@ -31,9 +31,8 @@ namespace BepInEx
     /// <summary>The loader's folders, under BepInEx/ in the current folder.</summary>
     public static class Paths
     {
-        public static string BepInExRootPath => Path.GetFullPath("BepInEx");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
+        public static string PluginPath => Path.GetFullPath("BepInEx/plugins");
+        public static string ConfigPath => Path.GetFullPath("BepInEx/config");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -57,13 +56,13 @@ namespace BepInEx.Logging
 {
     public sealed class ManualLogSource
     {
-        public string SourceName { get; }
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        readonly string _source;
+        public ManualLogSource(string sourceName) { _source = sourceName; }
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
         void Write(string level, object data) =>
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [{1}:{2}] {3}", Time.time, level, SourceName, data));
+            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [{1}:{2}] {3}", Time.time, level, _source, data));
     }
 }
 

@@ -71,7 +71,6 @@ namespace UnityEngine.AI
         public bool isStopped { get; set; }
         public bool hasPath { get; private set; }
         public Vector3 velocity { get; set; }
-        public Vector3 destination => _dest;
         float _baseOffset;
         public float baseOffset { get => _baseOffset; set { _baseOffset = value; if (isOnNavMesh) Place(); } }
         public bool isOnNavMesh => enabled && _onMesh && gameObject.activeInHierarchy;

@@ -43,7 +43,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _colors[name] = value;
         public Color GetColor(string name) => _colors.TryGetValue(name, out var c) ? c : Color.white;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -100,7 +99,6 @@ namespace UnityEngine
     {
         Dictionary<string, bool> _bools = new Dictionary<string, bool>();
         public void SetBool(string name, bool value) => _bools[name] = value;
-        public bool GetBool(string name) => _bools.TryGetValue(name, out var v) && v;
         internal override Component CloneTo(GameObject owner)
         {
             var a = (Animator)base.CloneTo(owner);

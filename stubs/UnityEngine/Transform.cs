@@ -54,8 +54,6 @@ namespace UnityEngine
             for (Transform c = this; c != null; c = c._parent) if (c == t) return true;
             return false;
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
 
         // The object itself first, then its children depth first.
         internal IEnumerable<Transform> Tree(bool includeInactive)
