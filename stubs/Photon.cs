@@ -23,15 +23,13 @@ namespace ExitGames.Client.Photon
 
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable, SendUnreliable;
     }
 }
 
 namespace Photon.Realtime
 {
-    public enum ReceiverGroup { Others = 0, All = 1, MasterClient = 2 }
+    public enum ReceiverGroup { Others }
 
     public class RaiseEventOptions { public ReceiverGroup Receivers { get; set; } }
 
@@ -63,7 +61,6 @@ namespace Photon.Pun
     public static class PhotonNetwork
     {
         static readonly List<object> Targets = new List<object>();
-        static readonly List<EventData> Own = new List<EventData>();
         static readonly List<string> _lines = new List<string>();
         static int _next;
         static long _offset;
@@ -103,7 +100,7 @@ namespace Photon.Pun
         {
             if (!InRoom) return;
             Append($"L {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber}");
-            _path = null; Own.Clear();
+            _path = null;
             UnityEngine.Object.Destroy(_handler);
             LocalPlayer = new Player(-1);
             foreach (var t in Targets.OfType<MonoBehaviourPunCallbacks>().ToList()) t.OnLeftRoom();
@@ -112,20 +109,15 @@ namespace Photon.Pun
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions options, SendOptions sendOptions)
         {
             if (!InRoom) return false;
-            var receivers = options?.Receivers ?? ReceiverGroup.Others;
-            Append($"E {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber} {eventCode} {(int)receivers} {Payload.Write(eventContent)}");
-            if (receivers == ReceiverGroup.All || (receivers == ReceiverGroup.MasterClient && IsMasterClient))
-                Own.Add(new EventData { Code = eventCode, CustomData = eventContent, Sender = LocalPlayer.ActorNumber });
+            Append($"E {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber} {eventCode} {Payload.Write(eventContent)}");
             return true;
         }
 
         static void Append(string line) => File.AppendAllText(_path, line + "\n");
 
-        // Once a frame: the local events sent to All last frame, then the log's lines up to this game time.
+        // Once a frame: the log's lines up to this game time, each event to the other actors only.
         internal static void Service()
         {
-            var own = Own.ToList(); Own.Clear();
-            foreach (var e in own) Deliver(e);
             while (InRoom)
             {
                 if (_masterLeftAt >= 0f && Time.time >= _masterLeftAt && _master != LocalPlayer.ActorNumber)
@@ -134,15 +126,14 @@ namespace Photon.Pun
                     foreach (var t in Targets.OfType<MonoBehaviourPunCallbacks>().ToList()) t.OnMasterClientSwitched(MasterClient);
                 }
                 if (_next == _lines.Count && !ReadNew()) return;
-                string[] f = _lines[_next].Split(' ', 6);
+                string[] f = _lines[_next].Split(' ', 5);
                 float time = float.Parse(f[1], Inv);
                 int actor = int.Parse(f[2], Inv);
                 if (time > Time.time) return;
                 _next++;
                 if (actor == LocalPlayer.ActorNumber) continue;
                 if (f[0] == "L" && actor == _master) _masterLeftAt = time;
-                if (f[0] == "E" && ((ReceiverGroup)int.Parse(f[4], Inv) != ReceiverGroup.MasterClient || IsMasterClient))
-                    Deliver(new EventData { Code = byte.Parse(f[3], Inv), Sender = actor, CustomData = Payload.Read(f[5]) });
+                if (f[0] == "E") Deliver(new EventData { Code = byte.Parse(f[3], Inv), Sender = actor, CustomData = Payload.Read(f[4]) });
             }
         }
 

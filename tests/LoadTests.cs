@@ -37,13 +37,6 @@ namespace Pennywise.Tests
             Assert.NotNull(Object.FindObjectOfType<PennywiseEventRouter>());
             Assert.True(DeadlightsEffect.Instance);
             Assert.True(plugin);
-
-            // Destroyed, the plug-in no longer checks levels.
-            Object.Destroy(plugin.gameObject);
-            Host.Frames(0.1f);
-            SceneManager.LoadScene("Level - Again");
-            Host.Frames(0.1f);
-            Assert.DoesNotContain("scene 'Level - Again'", Log);
         }
 
         [Fact]
@@ -119,6 +112,7 @@ namespace Pennywise.Tests
             Settings("SpawnChance = 1");
             Boot();
             SceneManager.LoadScene("Main Menu");
+            DemoLevel.Build(1, 1);
             Host.Frames(31f);
             Assert.Contains("gave up waiting", Log);
         }

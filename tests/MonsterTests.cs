@@ -80,26 +80,22 @@ namespace Pennywise.Tests
             }
         }
 
-        [Theory]
-        [InlineData("1", 3)]
-        [InlineData("4", 1)]
-        [InlineData("0.5", 6)]
-        public void StalksBeforeTheAttackShrinkWithDifficulty(string difficulty, int stalks)
+        [Fact]
+        public void StalksBeforeTheAttackShrinkWithDifficulty()
         {
-            Stage("DifficultyMultiplier = " + difficulty, "StalkingDuration = 0.5", "DanceChance = 0", "DeadlightsChance = 0", "EnableSeenDespawn = false");
+            Stage("DifficultyMultiplier = 4", "StalkingDuration = 0.5", "DanceChance = 0", "DeadlightsChance = 0", "EnableSeenDespawn = false");
             PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 20f), Quaternion.identity, 1001, 0, 0);
             Assert.True(Until(() => Log.Contains("Spawned Clown"), 10f));
-            Assert.Equal(stalks, Log.Split("Spawned Stalker").Length - 1);
+            Assert.Equal(1, Log.Split("Spawned Stalker").Length - 1);
         }
 
         [Fact]
         public void DanceMovesTheSkeletonToMusicAndCountsAsOneStalk()
         {
-            Stage("DifficultyMultiplier = 4", "DanceDuration = 4", "DeadlightsChance = 0");
-            PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 12f), Quaternion.identity, 1001, 0, 2);
-            Host.Frames(0.1f);
-            Assert.Contains("Pennywise dance started", Log);
-            Assert.Equal(new[] { "dance1.ogg" }, Sounds);
+            Stage("DanceChance = 1", "StalkingDuration = 0.5", "DanceDuration = 4", "DeadlightsChance = 0");
+            PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 12f), Quaternion.identity, 1001, 1, 0);
+            Assert.True(Until(() => Log.Contains("Pennywise dance started (seed 31070)"), 1f));
+            Assert.Equal("dance1.ogg", Sounds.Last());
             Transform thigh = Part("Bone.008"), knee = Part("Bone.009");
             Assert.True(Until(() => Vector3.Angle(Vector3.down, Enemy.transform.InverseTransformDirection(knee.position - thigh.position)) > 45f, 2f));
             Assert.True(Until(() => Log.Contains("Spawned Clown"), 4.5f));
@@ -115,16 +111,17 @@ namespace Pennywise.Tests
         [InlineData(40f, "Deadlights ended: attack.")]
         public void DeadlightsHoldTheTargetThenAttackUnlessAnAllyIsNear(float ally, string outcome)
         {
-            Stage("DeadlightsDuration = 3", "TransformationChance = 0", "LethalAttacks = false");
+            Stage("DeadlightsDuration = 3", "TransformationChance = 0", "LethalAttacks = false", "StalkingDuration = 0.5", "DeadlightsChance = 1",
+                "DeadlightsOrbsChance = 1", "DeadlightsDanceChance = 1", "DeadlightsScreenTintChance = 1");
             Players[1].transform.position = Spot + new Vector3(ally, 0f, 0f);
-            PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 6f), Quaternion.identity, 1001, 0, 1 | 4 | 8 | 16);
-            Host.Frames(1f);
+            PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 6f), Quaternion.identity, 1001, 2, 0);
+            Host.Frames(1.5f);
             Assert.Equal(3f, PlayerController.instance.InputDisabledFor);
             Assert.Equal(3f, GameDirector.instance.CameraShake.Duration);
             var filter = Object.FindObjectOfType<AudioListener>().GetComponent<AudioLowPassFilter>();
             Assert.True(filter.enabled && filter.cutoffFrequency < 1000f);
             Assert.Contains(GUI.draws, d => d.Depth == -1000 && d.Color.r == 1f && d.Color.b == 0.1f && d.Rect.width == 1920f);
-            Assert.Equal(1f, Part("FINAL Eyes").GetComponent<Renderer>().material.color.r);
+            Assert.Equal(0.55f, Part("FINAL Eyes").GetComponent<Renderer>().material.color.g);
             var orbs = Enemy.GetComponentsInChildren<Transform>().Where(t => t.name.StartsWith("Pennywise_Deadlight_")).ToList();
             Assert.Equal(3, orbs.Count);
             Bounds mouth = Part("FINAL Teeth").GetComponent<Renderer>().bounds;

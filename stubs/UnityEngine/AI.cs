@@ -10,14 +10,12 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position;
-        public float distance;
         public bool hit;
     }
 
     public struct NavMeshTriangulation
     {
         public Vector3[] vertices;
-        public int[] indices;
     }
 
     public static class NavMesh
@@ -37,7 +35,7 @@ namespace UnityEngine.AI
             {
                 var p = new Vector3(Mathf.Clamp(sourcePosition.x, min.x, max.x), min.y, Mathf.Clamp(sourcePosition.z, min.z, max.z));
                 float d = Vector3.Distance(p, sourcePosition);
-                if (d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = p, distance = d, hit = true }; }
+                if (d <= maxDistance && d < best) { best = d; hit = new NavMeshHit { position = p, hit = true }; }
             }
             return hit.hit;
         }
@@ -45,14 +43,11 @@ namespace UnityEngine.AI
         public static NavMeshTriangulation CalculateTriangulation()
         {
             var v = new List<Vector3>();
-            var idx = new List<int>();
             foreach (var (min, max) in Rects)
             {
-                int b = v.Count;
                 v.Add(min); v.Add(new Vector3(max.x, min.y, min.z)); v.Add(new Vector3(max.x, min.y, max.z)); v.Add(new Vector3(min.x, min.y, max.z));
-                idx.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
             }
-            return new NavMeshTriangulation { vertices = v.ToArray(), indices = idx.ToArray() };
+            return new NavMeshTriangulation { vertices = v.ToArray() };
         }
     }
 

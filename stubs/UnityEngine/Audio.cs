@@ -8,8 +8,8 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    public enum AudioType { UNKNOWN, ACC, AIFF, IT, MOD, MPEG, OGGVORBIS, S3M, WAV, XM }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioType { OGGVORBIS }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public class AudioClip : Object
     {
@@ -52,13 +52,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler { }
-
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         internal AudioClip clip;
@@ -85,7 +83,7 @@ namespace UnityEngine.Networking
         public static UnityWebRequest GetAudioClip(string uri, AudioType audioType) => new UnityWebRequest(uri);
     }
 
-    public sealed class DownloadHandlerAudioClip : DownloadHandler
+    public static class DownloadHandlerAudioClip
     {
         public static AudioClip GetContent(UnityWebRequest www) => www.clip;
     }

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore }
 
     public abstract class Collider : Behaviour
     {
@@ -68,7 +68,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance { get; internal set; }
-        public Vector3 point { get; internal set; }
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
     }
@@ -97,7 +96,7 @@ namespace UnityEngine
             foreach (var c in Engine.Live<Collider>())
             {
                 if (!c.enabled || (c.isTrigger && q == QueryTriggerInteraction.Ignore)) continue;
-                if (c.Ray(start, d, len, out float t) && t < best) { best = t; hit = new RaycastHit { distance = t, point = start + d * t, collider = c }; }
+                if (c.Ray(start, d, len, out float t) && t < best) { best = t; hit = new RaycastHit { distance = t, collider = c }; }
             }
             return best < float.MaxValue;
         }

@@ -6,8 +6,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
+    public enum LightType { Directional, Point }
+    public enum EventType { Repaint }
 
     public class Shader : Object
     {
@@ -117,7 +117,7 @@ namespace UnityEngine
     }
 
     /// <summary>One DrawTexture call of the frame: where, in what colour, at what depth.</summary>
-    public sealed class GuiDraw { public Rect Rect; public Color Color; public int Depth; public Texture Texture; }
+    public sealed class GuiDraw { public Rect Rect; public Color Color; public int Depth; }
 
     public static class GUI
     {
@@ -125,7 +125,7 @@ namespace UnityEngine
         public static int depth { get; set; }
         public static Color color { get; set; } = Color.white;
         public static void DrawTexture(Rect position, Texture image) =>
-            draws.Add(new GuiDraw { Rect = position, Color = color, Depth = depth, Texture = image });
+            draws.Add(new GuiDraw { Rect = position, Color = color, Depth = depth });
     }
 
     public static class Screen

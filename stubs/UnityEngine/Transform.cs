@@ -65,7 +65,7 @@ namespace UnityEngine
         }
         public new T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             Tree(includeInactive).SelectMany(t => t.gameObject.components).OfType<T>().ToArray();
-        public new T GetComponentInParent<T>()
+        public T GetComponentInParent<T>()
         {
             for (Transform t = this; t != null; t = t._parent)
             {
