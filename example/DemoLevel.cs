@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using BepInEx;
 using FenraLin;
@@ -60,8 +59,7 @@ namespace PennywiseExample
             var monsters = UnityEngine.Object.FindObjectsOfType<PennywiseController>();
             bool tick = (int)Time.time != (int)(Time.time - FrameTime);
             if (monsters.Length > 0 ? tick : _shown)
-                Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [Scene] {1}", Time.time,
-                    monsters.Length == 0 ? "no monster" : string.Join(", ", monsters.Select(m => $"{m.Type} at {m.transform.position}"))));
+                Engine.Print("Scene", monsters.Length == 0 ? "no monster" : string.Join(", ", monsters.Select(m => $"{m.Type} at {m.transform.position}")));
             _shown = monsters.Length > 0;
         }
     }
@@ -87,12 +85,7 @@ namespace PennywiseExample
 
             for (int i = 0; i <= Cells; i++)
                 for (int j = 0; j <= Cells; j++)
-                {
-                    var point = new GameObject($"Path Point {i},{j}");
-                    point.transform.SetParent(level.transform, false);
-                    point.transform.position = Grid(i, j);
-                    generator.LevelPathPoints.Add(point.AddComponent<LevelPoint>());
-                }
+                    generator.LevelPathPoints.Add(Place(level, $"Path Point {i},{j}", Grid(i, j)).AddComponent<LevelPoint>());
 
             // Pillars stand in the cells, clear of the walkways along the grid lines.
             for (int i = 0; i < Cells; i++)
@@ -100,13 +93,7 @@ namespace PennywiseExample
                     if (rng.NextDouble() < 0.35) Prop<BoxCollider>(level, "Wall", Grid(i, j) + new Vector3(3f, 1.5f, 3f), new Vector3(3.5f, 3f, 3.5f));
 
             for (int n = 0; n < 8; n++)
-            {
-                var lamp = new GameObject("Lamp");
-                lamp.transform.SetParent(level.transform, false);
-                lamp.transform.position = Grid(rng.Next(Cells + 1), rng.Next(Cells + 1)) + Vector3.up * 2.5f;
-                var light = lamp.AddComponent<Light>();
-                light.range = 8f;
-            }
+                Place(level, "Lamp", Grid(rng.Next(Cells + 1), rng.Next(Cells + 1)) + Vector3.up * 2.5f).AddComponent<Light>().range = 8f;
             for (int n = 0; n < 14; n++)
             {
                 Vector3 at = Grid(rng.Next(Cells), rng.Next(Cells)) + new Vector3(1.5f + 3f * (float)rng.NextDouble(), 0.25f, 0.6f);
@@ -144,11 +131,17 @@ namespace PennywiseExample
 
         public static Vector3 Grid(int i, int j) => new Vector3(i * Spacing, 0f, j * Spacing);
 
-        static GameObject Prop<T>(GameObject level, string name, Vector3 at, Vector3 size) where T : BoxCollider
+        static GameObject Place(GameObject level, string name, Vector3 at)
         {
             var go = new GameObject(name);
             go.transform.SetParent(level.transform, false);
             go.transform.position = at;
+            return go;
+        }
+
+        static GameObject Prop<T>(GameObject level, string name, Vector3 at, Vector3 size) where T : BoxCollider
+        {
+            var go = Place(level, name, at);
             go.AddComponent<T>().size = size;
             go.AddComponent<MeshRenderer>().meshSize = size;
             return go;

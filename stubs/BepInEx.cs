@@ -59,8 +59,7 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
         public void LogError(object data) => Write("Error", data);
-        void Write(string level, object data) =>
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [{1}:{2}] {3}", Time.time, level, _source, data));
+        void Write(string level, object data) => Engine.Print(level + ":" + _source, data);
     }
 }
 

@@ -4,7 +4,6 @@
 // game's code.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using Photon.Pun;
 using UnityEngine;
@@ -19,7 +18,7 @@ public class PlayerAvatar : MonoBehaviour
     {
         if (deadSet) return;
         deadSet = true;
-        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [Game] Player '{1}' died.", Time.time, name));
+        Engine.Print("Game", $"Player '{name}' died.");
     }
 }
 
@@ -31,7 +30,7 @@ public class PlayerController : MonoBehaviour
     public void InputDisable(float time)
     {
         InputDisabledFor = time;
-        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [Game] Input disabled for {1:F1} s.", Time.time, time));
+        Engine.Print("Game", FormattableString.Invariant($"Input disabled for {time:F1} s."));
     }
 }
 
@@ -41,7 +40,7 @@ public class CameraShake : MonoBehaviour
     public void Shake(float strength, float time)
     {
         Strength = strength; Duration = time;
-        Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [Game] Camera shake {1:F1} for {2:F1} s.", Time.time, strength, time));
+        Engine.Print("Game", FormattableString.Invariant($"Camera shake {strength:F1} for {time:F1} s."));
     }
 }
 

@@ -49,26 +49,41 @@ namespace Pennywise.Tests
             foreach (var f in typeof(PennywisePlugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
                 if (f.FieldType == typeof(List<UnityEngine.AudioClip>)) ((List<UnityEngine.AudioClip>)f.GetValue(null)).Clear();
                 else if (!f.IsLiteral && !f.IsInitOnly && !f.FieldType.IsValueType && f.Name != "Log") f.SetValue(null, null);
-            foreach (var list in new[] { PennywiseVoice.WhisperClips, PennywiseVoice.ChildClips, PennywiseVoice.LaughClips, PennywiseVoice.AmbientClips }) list.Clear();
+            ClearVoiceClips();
             return Host.Boot(seed);
+        }
+
+        protected static void ClearVoiceClips()
+        {
+            foreach (var list in new[] { PennywiseVoice.WhisperClips, PennywiseVoice.ChildClips, PennywiseVoice.LaughClips, PennywiseVoice.AmbientClips }) list.Clear();
         }
 
         protected List<PlayerAvatar> Players;
         // A crossing of walkways in the level: clear sight along them.
         protected static readonly UnityEngine.Vector3 Spot = new UnityEngine.Vector3(30f, 0f, 30f);
 
-        /// <summary>Boots with these settings, enters a level and waits until it is generated; the players stand still unless walking.</summary>
-        protected void Level(int players, bool walking, params string[] settings) => Level(null, players, walking, settings);
+        /// <summary>The room a test class plays in; none is offline.</summary>
+        protected virtual string Room => null;
 
-        /// <summary>As Level, joining the room first when one is named.</summary>
-        protected void Level(string room, int players, bool walking, params string[] settings)
+        /// <summary>Boots with these settings, joins the Room if there is one, enters a level and waits until it is
+        /// generated; the players stand still unless walking.</summary>
+        protected void Level(int players, bool walking, params string[] settings)
         {
             Settings(settings);
             Boot();
-            if (room != null) Photon.Pun.PhotonNetwork.JoinRoom(room);
+            if (Room != null) Photon.Pun.PhotonNetwork.JoinRoom(Room);
             Players = Host.EnterLevel("Manor", players, 1);
             foreach (var w in UnityEngine.Object.FindObjectsOfType<PlayerWalk>()) w.Paused = !walking;
             Host.Frames(2.5f);
+        }
+
+        /// <summary>A level not chosen for the haunt: player 1 stands at Spot facing +z (a clear walkway ahead), player 2 far away.</summary>
+        protected void Stage(params string[] settings)
+        {
+            Level(2, false, settings.Prepend("SpawnChance = 0").ToArray());
+            Players[0].transform.position = Spot;
+            Players[0].transform.rotation = UnityEngine.Quaternion.identity;
+            Players[1].transform.position = new UnityEngine.Vector3(60f, 0f, 0f);
         }
 
         /// <summary>Runs frames until the condition holds, at most the given game seconds.</summary>

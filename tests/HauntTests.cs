@@ -60,7 +60,7 @@ namespace Pennywise.Tests
         public void BalloonFloatsFollowsAndPopsIntoTheNextStalk()
         {
             Level(2, false, "SpawnChance = 0", "BalloonRelocateInterval = 0", "DanceChance = 0");
-            Players[0].transform.position = new Vector3(30f, 0f, 30f);
+            Players[0].transform.position = Spot;
             PennywiseEventRouter.BroadcastSpawnBalloon(new Vector3(30f, 0.6f, 45f), Quaternion.identity, 1001);
             Host.Frames(2f);
             var balloon = Enemy;
@@ -90,7 +90,7 @@ namespace Pennywise.Tests
         public void AnItemHittingTheEncounterBalloonPopsItAndEndsTheHunt()
         {
             Level(2, false, "SpawnChance = 1", "DifficultyMultiplier = 4", "BalloonRelocateInterval = 0");
-            Players[0].transform.position = Players[1].transform.position = new Vector3(30f, 0f, 30f);
+            Players[0].transform.position = Players[1].transform.position = Spot;
             Assert.True(Until(() => Enemy, 40f));
             Hit(Enemy);
             Assert.True(Enemy);
@@ -162,7 +162,7 @@ namespace Pennywise.Tests
                 AudioSource.Played.Select(s => s.Clip.name).Distinct().OrderBy(n => n));
 
             AudioSource.Played.Clear();
-            foreach (var list in new[] { PennywiseVoice.WhisperClips, PennywiseVoice.ChildClips, PennywiseVoice.LaughClips, PennywiseVoice.AmbientClips }) list.Clear();
+            ClearVoiceClips();
             for (int i = 0; i < 10; i++) PennywiseVoice.HostPlayOne();
             Assert.Equal(10, AudioSource.Played.Count);
             Assert.All(AudioSource.Played, s => { Assert.StartsWith("penny", s.Clip.name); Assert.InRange(s.Pitch, 0.55f, 0.8f); });

@@ -9,15 +9,6 @@ namespace Pennywise.Tests
     // J6 stalking, J7 dance, J8 Deadlights, J9 attack, J13 the monster's look.
     public class MonsterTests : Game
     {
-        // Player 1 stands at a crossing facing +z (a clear walkway ahead), player 2 far away.
-        void Stage(params string[] settings)
-        {
-            Level(2, false, settings.Prepend("SpawnChance = 0").ToArray());
-            Players[0].transform.position = Spot;
-            Players[0].transform.rotation = Quaternion.identity;
-            Players[1].transform.position = new Vector3(60f, 0f, 0f);
-        }
-
         static Transform Part(string name) => Enemy.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
         [Fact]

@@ -12,18 +12,13 @@ namespace Pennywise.Tests
     // J12: a host run, then a client run in the same room replaying what the host sent.
     public class MultiplayerTests : Game
     {
-        void Join(params string[] settings)
-        {
-            Level("room", 2, false, settings.Prepend("SpawnChance = 0").ToArray());
-            Players[0].transform.position = Spot;
-            Players[1].transform.position = new Vector3(60f, 0f, 0f);
-        }
+        protected override string Room => "room";
 
         [Fact]
         public void ClientBuildsTheMastersMonstersAndFollowsThem()
         {
             string[] settings = { "BalloonRelocateInterval = 0", "StalkingDuration = 15", "EnableSeenDespawn = false" };
-            Join(settings);
+            Stage(settings);
             var seen = new List<(float time, PennywiseController.EnemyType type, Vector3 at)>();
             void Note(float seconds) { Host.Frames(seconds); var m = Monster ?? Decoy.GetComponent<PennywiseController>(); seen.Add((Time.time, m.Type, m.transform.position)); Host.Frames(Host.FrameTime); }
             PennywiseEventRouter.BroadcastSpawnBalloon(Spot + new Vector3(0f, 0.6f, 12f), Quaternion.identity, 1001);
@@ -41,7 +36,7 @@ namespace Pennywise.Tests
             Assert.NotEqual(seen[3].at, seen[4].at);
 
             int mark = Log.Length;
-            Join(settings.Prepend("SpawnChance = 1").ToArray());
+            Stage(settings.Prepend("SpawnChance = 1").ToArray());
             Assert.Equal(2, PhotonNetwork.LocalPlayer.ActorNumber);
             foreach (var (time, type, at) in seen)
             {
@@ -57,7 +52,7 @@ namespace Pennywise.Tests
         [Fact]
         public void DeadlightsAndVoicesShowOnlyOnTheTargetsOwnGame()
         {
-            Join();
+            Stage();
             PennywiseEventRouter.BroadcastDeadlights(2001, 3f, true);
             PennywiseEventRouter.BroadcastVoice(2001, PennywiseVoice.Whisper, 0, 1f);
             PennywiseEventRouter.BroadcastVoice(1001, PennywiseVoice.Child, 0, 1f);
@@ -66,7 +61,7 @@ namespace Pennywise.Tests
             Assert.DoesNotContain("Deadlights started", Log);
             PhotonNetwork.LeaveRoom();
 
-            Join();
+            Stage();
             Host.Frames(0.5f);
             Assert.Equal(new[] { "whisper1.ogg" }, Sounds);
             Assert.Contains("Deadlights started for local player (3.0s).", Log);
@@ -76,7 +71,7 @@ namespace Pennywise.Tests
         [Fact]
         public void EventsFromAnyoneButTheMasterAreIgnored()
         {
-            Join();
+            Stage();
             var router = Object.FindObjectOfType<PennywiseEventRouter>();
             object[] stalk = { Spot + new Vector3(0f, 0f, 15f), Quaternion.identity, 1001, 0, 0 };
             router.OnEvent(new EventData { Code = PennywiseEventRouter.EvStalk, Sender = 2, CustomData = stalk });
@@ -88,7 +83,7 @@ namespace Pennywise.Tests
         [Fact]
         public void MasterSwitchAndLeavingRemoveTheMonsterAndTheDecoy()
         {
-            Join("StalkingDuration = 15", "EnableSeenDespawn = false");
+            Stage("StalkingDuration = 15", "EnableSeenDespawn = false");
             PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 15f), Quaternion.identity, 1001, 0, 0);
             PennywiseEventRouter.BroadcastDecoySpawn(Spot + new Vector3(5f, 1f, 5f), false);
             Host.Frames(1f);
@@ -97,7 +92,7 @@ namespace Pennywise.Tests
             Host.Frames(0.1f);
             Assert.False(Enemy || Decoy);
 
-            Join("StalkingDuration = 15", "EnableSeenDespawn = false");
+            Stage("StalkingDuration = 15", "EnableSeenDespawn = false");
             Host.Frames(left - Time.time - 0.2f);
             Assert.True(Enemy && Decoy);
             Host.Frames(0.5f);
@@ -109,7 +104,7 @@ namespace Pennywise.Tests
         [Fact]
         public void MasterAppliesNoneOfItsOwnEventsTwice()
         {
-            Join("StalkingDuration = 15", "EnableSeenDespawn = false");
+            Stage("StalkingDuration = 15", "EnableSeenDespawn = false");
             PennywiseEventRouter.BroadcastStalk(Spot + new Vector3(0f, 0f, 15f), Quaternion.identity, 1001, 0, 0);
             var stalker = Enemy;
             PennywiseEventRouter.BroadcastVoice(1001, PennywiseVoice.Child, 0, 1f);

@@ -41,8 +41,7 @@ namespace UnityEngine
         static void Record(AudioClip c, Vector3 at, float volume, float pitch)
         {
             Played.Add(new PlayedSound { Time = UnityEngine.Time.time, Clip = c, Position = at, Volume = volume, Pitch = pitch });
-            Console.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0,8:F2} [Sound] '{1}' at {2}, volume {3:F2}, pitch {4:F2}",
-                UnityEngine.Time.time, c.name, at, volume, pitch));
+            Engine.Print("Sound", string.Format(CultureInfo.InvariantCulture, "'{0}' at {1}, volume {2:F2}, pitch {3:F2}", c.name, at, volume, pitch));
         }
     }
 
