@@ -77,13 +77,13 @@ namespace FenraLin
             _harmony.PatchAll(typeof(PennywisePlugin).Assembly);
 
             LoadBundle();
-            StartCoroutine(LoadCustomAudio());
 
             // Event router is independent from the plugin object — it survives plugin respawn
             var host = new GameObject("Pennywise_RouterHost");
             DontDestroyOnLoad(host);
             host.hideFlags = HideFlags.HideInHierarchy | HideFlags.DontSaveInEditor | HideFlags.NotEditable;
-            host.AddComponent<PennywiseEventRouter>();
+            // Clips load on the router host, so a level's StopAllCoroutines here cannot cut them off.
+            host.AddComponent<PennywiseEventRouter>().StartCoroutine(LoadCustomAudio());
             host.AddComponent<DeadlightsEffect>();
 
             SceneManager.sceneLoaded += OnSceneLoaded;
@@ -318,12 +318,12 @@ namespace FenraLin
             // the loop starts.
             float interval = PennywiseConfig.DecoyBalloonInterval.Value;
             if (interval <= 0f) yield break;
-            while (!_hasKilledThisLevel)
+            while (!_hasKilledThisLevel && !_hauntCancelled)
             {
                 // Wait is 0.5–1.5× the interval divided by Difficulty: 60 s at Difficulty 1 gives
                 // 30–90 s.
                 yield return new WaitForSeconds(UnityEngine.Random.Range(0.5f, 1.5f) * interval / PennywiseConfig.Difficulty);
-                if (_hasKilledThisLevel) yield break;
+                if (_hasKilledThisLevel || _hauntCancelled) yield break;
                 // At most one decoy at a time, and none while an enemy is active.
                 if (PennywiseEventRouter.HasActiveEnemy || PennywiseEventRouter.HasActiveDecoy) continue;
                 List<PlayerAvatar> players = GetPlayers();

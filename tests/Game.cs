@@ -46,11 +46,17 @@ namespace Pennywise.Tests
         /// <summary>Boots the host with the plug-in loaded as in a new process: its static state is as new.</summary>
         protected PennywisePlugin Boot(int seed = 1)
         {
+            Unload();
+            return Host.Boot(seed);
+        }
+
+        /// <summary>Sets the plug-in's static state as in a new process.</summary>
+        protected static void Unload()
+        {
             foreach (var f in typeof(PennywisePlugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public))
                 if (f.FieldType == typeof(List<UnityEngine.AudioClip>)) ((List<UnityEngine.AudioClip>)f.GetValue(null)).Clear();
                 else if (!f.IsLiteral && !f.IsInitOnly && !f.FieldType.IsValueType && f.Name != "Log") f.SetValue(null, null);
             ClearVoiceClips();
-            return Host.Boot(seed);
         }
 
         protected static void ClearVoiceClips()

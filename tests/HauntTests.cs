@@ -89,7 +89,7 @@ namespace Pennywise.Tests
         [Fact]
         public void AnItemHittingTheEncounterBalloonPopsItAndEndsTheHunt()
         {
-            Level(2, false, "SpawnChance = 1", "DifficultyMultiplier = 4", "BalloonRelocateInterval = 0");
+            Level(2, false, "SpawnChance = 1", "DifficultyMultiplier = 4", "BalloonRelocateInterval = 0", "DecoyBalloonInterval = 10");
             Players[0].transform.position = Players[1].transform.position = Spot;
             Assert.True(Until(() => Enemy, 40f));
             Hit(Enemy);
@@ -99,6 +99,7 @@ namespace Pennywise.Tests
             Assert.False(Enemy);
             Assert.Contains("balloon.ogg", Sounds);
             Assert.True(Until(() => Log.Contains("Haunt: finished for this level."), 3f));
+            Assert.False(Until(() => Decoy, 30f));
         }
 
         [Fact]

@@ -40,6 +40,17 @@ namespace Pennywise.Tests
         }
 
         [Fact]
+        public void ALevelLoadingWhileTheClipsAreReadCutsNoneOff()
+        {
+            Unload();
+            Engine.Reset();
+            new GameObject("BepInEx_Manager").AddComponent<PennywisePlugin>();
+            SceneManager.LoadScene("Level - Manor");
+            Host.Frames(1f);
+            Assert.Contains("Loaded 2 stalk sounds, voice clips: whisper=2, child=1, laugh=1, ambient=1, dance=1.", Log);
+        }
+
+        [Fact]
         public void UnreadableClipIsLoggedAndSkipped()
         {
             string broken = Path.Combine(PluginFolder, "whisper9.ogg");
