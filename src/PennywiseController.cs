@@ -295,9 +295,8 @@ public class PennywiseController : MonoBehaviour
         if (_decoyPopped) return;
         _decoyPopped = true;
         Vector3 at = transform.position;
-        bool trap = _trap;
         PennywiseEventRouter.BroadcastDecoyDespawn(true, at);
-        if (trap) PennywisePlugin.TriggerAmbush(at);
+        if (_trap) PennywisePlugin.TriggerAmbush(at);
     }
 
     private void SyncTransform(bool host)
@@ -427,7 +426,7 @@ public class PennywiseController : MonoBehaviour
     {
         Vector3? pt = PennywisePlugin.GetSightPoint(_targetPlayer!, 10f, 25f)
                       ?? PennywisePlugin.GetValidFarPoint(_targetPlayer!.transform.position, 10f, 25f);
-        if (pt.HasValue && _agent!.Warp(pt.Value + Vector3.zero))
+        if (pt.HasValue && _agent!.Warp(pt.Value))
             PennywisePlugin.Log.LogInfo("Balloon relocated.");
     }
 
@@ -456,7 +455,7 @@ public class PennywiseController : MonoBehaviour
         yield return new WaitForSeconds(PennywiseConfig.DanceDuration.Value);
         _stalkCount++;
         // A dance counts as one stalk toward the attack threshold.
-        SpawnNextPhase((_stalkCount >= PennywisePlugin.StalksBeforeAttack));
+        SpawnNextPhase(_stalkCount >= PennywisePlugin.StalksBeforeAttack);
         Destroy(gameObject);
     }
 
@@ -640,7 +639,7 @@ public class PennywiseController : MonoBehaviour
         {
             _agent.isStopped = true;
             _agent.ResetPath();
-            _agent.velocity = UnityEngine.Vector3.zero;
+            _agent.velocity = Vector3.zero;
         }
         PennywisePlugin.Log.LogInfo("Attack ended as a bluff: Pennywise stopped, kill collider off.");
     }
@@ -649,12 +648,10 @@ public class PennywiseController : MonoBehaviour
     {
         // Includes inactive children and also toggles the plain colliders beside each
         // HurtCollider.
-        HurtCollider[] cols = GetComponentsInChildren<HurtCollider>(true);
-        foreach (HurtCollider c in cols)
+        foreach (HurtCollider c in GetComponentsInChildren<HurtCollider>(true))
         {
             c.enabled = on;
-            Collider[] fisice = c.GetComponents<Collider>();
-            foreach (Collider f in fisice) f.enabled = on;
+            foreach (Collider f in c.GetComponents<Collider>()) f.enabled = on;
         }
     }
 
@@ -727,8 +724,7 @@ public class PennywiseController : MonoBehaviour
             // A failed placement falls back to a far point, then to the target's own position.
             if (!p.HasValue) p = PennywisePlugin.GetValidFarPoint(targetPos, 15f, 999f);
 
-            Vector3 pos = p ?? targetPos;
-            PennywiseEventRouter.BroadcastStalk(pos, Quaternion.identity, _targetViewId, _stalkCount, 0);
+            PennywiseEventRouter.BroadcastStalk(p ?? targetPos, Quaternion.identity, _targetViewId, _stalkCount, 0);
         }
     }
 
