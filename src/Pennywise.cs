@@ -326,18 +326,18 @@ namespace FenraLin
             // If no shader is found, the sphere keeps its default material and _materials stays
             // null at that index.
             var shader = Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Standard");
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < _orbs.Length; i++)
             {
-                var proto = GameObject.CreatePrimitive(PrimitiveType.Sphere);
-                proto.name = "Pennywise_Deadlight_" + (i + 1);
-                proto.transform.SetParent(root, true);
+                var orb = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                orb.name = "Pennywise_Deadlight_" + (i + 1);
+                orb.transform.SetParent(root, true);
                 // The spheres keep no collider, so they never block or hit anything.
-                var collider = proto.GetComponent<Collider>(); if (collider != null) Destroy(collider);
+                var collider = orb.GetComponent<Collider>(); if (collider != null) Destroy(collider);
                 // The orb is parented to a scaled root, so local scale is divided by the parent's
                 // lossy scale. With parent scale 1.3, local scale is 0.05/1.3 ≈ 0.038 and the
                 // world size stays 0.05.
-                SetWorldDiameter(proto.transform, 0.05f);
-                var renderer = proto.GetComponent<Renderer>();
+                SetWorldDiameter(orb.transform, 0.05f);
+                var renderer = orb.GetComponent<Renderer>();
                 if (shader != null)
                 {
                     var material = new Material(shader);
@@ -352,10 +352,10 @@ namespace FenraLin
                     }
                     renderer.material = material; _materials[i] = material;
                 }
-                var light = proto.AddComponent<Light>(); light.type = LightType.Point; light.color = new Color(1f, 0.72f, 0.015f);
-                light.range = 3f; light.intensity = 1.5f; _lights[i] = light; _orbs[i] = proto.transform;
+                var light = orb.AddComponent<Light>(); light.type = LightType.Point; light.color = new Color(1f, 0.72f, 0.015f);
+                light.range = 3f; light.intensity = 1.5f; _lights[i] = light; _orbs[i] = orb.transform;
                 // The orbs stay hidden until SetActive(true).
-                proto.SetActive(false);
+                orb.SetActive(false);
             }
             if (_mouthRenderer == null) PennywisePlugin.Log.LogWarning("Deadlights: no face/teeth renderer found; using a conservative head-relative mouth position.");
         }
@@ -380,8 +380,7 @@ namespace FenraLin
             {
                 // With no renderer, a 0.18 box 1.45 units above the root along its up stands in
                 // for the mouth.
-                Vector3 fallback = _root.position + _root.up * 1.45f;
-                b = new Bounds(fallback, Vector3.one * 0.18f);
+                b = new Bounds(_root.position + _root.up * 1.45f, Vector3.one * 0.18f);
             }
             Transform basis = _anchor != null ? _anchor : _root;
             Vector3 forward = basis.forward, right = basis.right, up = basis.up;
@@ -391,7 +390,7 @@ namespace FenraLin
             // With a half-width of 0.1, spacing is 0.028. The clamp keeps it within 0.018 to 0.035
             // regardless of mesh size.
             float spacing = Mathf.Clamp(b.extents.x * 0.28f, 0.018f, 0.035f);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < _orbs.Length; i++)
             {
                 if (_orbs[i] == null) continue;
                 // i - 1 gives -1, 0 and +1, placing the orbs left, centre and right.

@@ -581,8 +581,7 @@ namespace FenraLin
             agent.enabled = false;
 
             // AudioSource settings for 3D spatial sound
-            AudioSource[] sources = go.GetComponentsInChildren<AudioSource>();
-            foreach (AudioSource src in sources)
+            foreach (AudioSource src in go.GetComponentsInChildren<AudioSource>())
             {
                 src.spatialBlend = 1f;
                 src.minDistance  = 2f;
