@@ -1,11 +1,6 @@
-using System;
 using System.Linq;
-using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
-using Photon.Pun;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 namespace FenraLin
 {

@@ -1,9 +1,6 @@
 using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
 using Photon.Pun;
 using Photon.Realtime;
 using ExitGames.Client.Photon;

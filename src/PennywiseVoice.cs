@@ -1,14 +1,6 @@
-using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Emit;
-using Photon.Pun;
-using ExitGames.Client.Photon;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Networking;
 #nullable enable
 
 namespace FenraLin
