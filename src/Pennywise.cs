@@ -69,7 +69,7 @@ namespace FenraLin
     {
         Transform _head, _armL, _armR, _teeth, _face; Quaternion _headQ, _armLQ, _armRQ; Vector3 _teethS, _faceS, _rootS; bool _monster, _deadlights;
         Transform _jaw; Quaternion _jawQ; DeadlightsOrbs _orbs;
-        float _k, _seed, _twitchTimer, _twitchLeft; Vector3 _twitch;
+        float _intensity, _seed, _twitchTimer, _twitchLeft; Vector3 _twitch;
 
         // --- Dance (rigid-body skeleton) ---
         // Ten independent segments, each with a remembered smoothed aim direction.
@@ -256,14 +256,14 @@ namespace FenraLin
 
         void LateUpdate() // after the game's character animator has written this frame's pose
         {
-            // The dance replaces all jitter. _k is frozen while dancing, so the monster scale
+            // The dance replaces all jitter. _intensity is frozen while dancing, so the monster scale
             // stays where it was.
             if (_dance && _danceReady) { UpdateDance(); return; }
             // At 1.5 per second, a full calm-to-monster change takes about 0.67 s.
-            _k = Mathf.MoveTowards(_k, _monster ? 1f : 0f, Time.deltaTime * 1.5f);
+            _intensity = Mathf.MoveTowards(_intensity, _monster ? 1f : 0f, Time.deltaTime * 1.5f);
             // The per-instance seed keeps several models from moving in sync.
             float t = Time.time + _seed;
-            float freq = Mathf.Lerp(0.7f, 2.4f, _k);
+            float freq = Mathf.Lerp(0.7f, 2.4f, _intensity);
             // Head: rarely twitch far, otherwise constant creepy wobble.
             _twitchTimer -= Time.deltaTime;
             if (_twitchTimer <= 0f)
@@ -271,31 +271,31 @@ namespace FenraLin
                 _twitch = new Vector3(Random.Range(-40f, 40f), Random.Range(-60f, 60f), Random.Range(-40f, 40f));
                 _twitchLeft = 0.12f;
                 // Twitch intervals shrink from 1.5–4 s when calm to 0.4–1.2 s as a monster.
-                _twitchTimer = Mathf.Lerp(Random.Range(1.5f, 4f), Random.Range(0.4f, 1.2f), _k);
+                _twitchTimer = Mathf.Lerp(Random.Range(1.5f, 4f), Random.Range(0.4f, 1.2f), _intensity);
             }
             _twitchLeft -= Time.deltaTime;
             if (_head)
             {
-                Vector3 wob = Noise(t * freq, 1.1f) * Mathf.Lerp(12f, 55f, _k);
+                Vector3 wob = Noise(t * freq, 1.1f) * Mathf.Lerp(12f, 55f, _intensity);
                 if (_twitchLeft > 0f) wob += _twitch;
                 // Offsets are applied to the rest rotation captured in Awake, so they never
                 // accumulate across frames.
                 _head.localRotation = _headQ * Quaternion.Euler(wob);
             }
-            float armAmp = 8f + 40f * _k;
+            float armAmp = 8f + 40f * _intensity;
             if (_armL) _armL.localRotation = _armLQ * Quaternion.Euler(Noise(t * freq, 7.7f) * armAmp);
             if (_armR) _armR.localRotation = _armRQ * Quaternion.Euler(Noise(t * freq, 13.3f) * armAmp);
             // Teeth and mouth open wider as it gets angry.
             if (_teeth)
             {
-                float open = 1f + 0.5f * _k + 0.15f * _k * Mathf.Sin(t * 18f);
-                _teeth.localScale = Vector3.Scale(_teethS, new Vector3(1f, open, 1f + 0.4f * _k));
+                float open = 1f + 0.5f * _intensity + 0.15f * _intensity * Mathf.Sin(t * 18f);
+                _teeth.localScale = Vector3.Scale(_teethS, new Vector3(1f, open, 1f + 0.4f * _intensity));
             }
             // During Deadlights the jaw opens an extra 25 degrees to expose the orbs.
-            if (_jaw) _jaw.localRotation = _jawQ * Quaternion.Euler((_deadlights ? 25f : 0f) + 5f * _k * Mathf.Sin(t * 5f), 0f, 0f);
-            if (_face) _face.localScale = _faceS * (1f + 0.12f * _k * (0.5f + 0.5f * Mathf.Sin(t * 9f)));
+            if (_jaw) _jaw.localRotation = _jawQ * Quaternion.Euler((_deadlights ? 25f : 0f) + 5f * _intensity * Mathf.Sin(t * 5f), 0f, 0f);
+            if (_face) _face.localScale = _faceS * (1f + 0.12f * _intensity * (0.5f + 0.5f * Mathf.Sin(t * 9f)));
             // Monster form is bigger.
-            transform.localScale = _rootS * (1f + 0.3f * _k);
+            transform.localScale = _rootS * (1f + 0.3f * _intensity);
         }
     }
 
