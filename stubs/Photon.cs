@@ -87,7 +87,7 @@ namespace Photon.Pun
             LocalPlayer = new Player(actors + 1);
             _master = 1;
             _masterLeftAt = -1f;
-            Append($"J {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber}");
+            Append($"J {Time.time.ToString("R", Inv)} {LocalPlayer.ActorNumber}");
             _lines.Clear(); _next = 0; _offset = 0;
             _handler = new GameObject("PhotonMono");
             UnityEngine.Object.DontDestroyOnLoad(_handler);
@@ -99,7 +99,7 @@ namespace Photon.Pun
         public static void LeaveRoom()
         {
             if (!InRoom) return;
-            Append($"L {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber}");
+            Append($"L {Time.time.ToString("R", Inv)} {LocalPlayer.ActorNumber}");
             _path = null;
             UnityEngine.Object.Destroy(_handler);
             LocalPlayer = new Player(-1);
@@ -109,7 +109,7 @@ namespace Photon.Pun
         public static bool RaiseEvent(byte eventCode, object eventContent, RaiseEventOptions options, SendOptions sendOptions)
         {
             if (!InRoom) return false;
-            Append($"E {Time.time.ToString("R", CultureInfo.InvariantCulture)} {LocalPlayer.ActorNumber} {eventCode} {Payload.Write(eventContent)}");
+            Append($"E {Time.time.ToString("R", Inv)} {LocalPlayer.ActorNumber} {eventCode} {Payload.Write(eventContent)}");
             return true;
         }
 
